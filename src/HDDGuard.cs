@@ -23,7 +23,7 @@ namespace HDD_Guard_Service {
         /// The path is the service's base directory plus a file name, so the config is read from
         /// beside the executable and not from the process working directory.
         /// </summary>
-        private string _CfgFilePath = AppDomain.CurrentDomain.BaseDirectory + "\\HddGuard.cfg";
+        private string _CfgFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HddGuard.cfg");
         private int _checkInterval = 5;
 
         public HddGuard() {
@@ -250,20 +250,20 @@ namespace HDD_Guard_Service {
             }
             // Writing submission log
             try {
-                StreamWriter SW = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "SubmissionLog.log", true);
+                StreamWriter SW = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SubmissionLog.log"), true);
                 StringBuilder sb = new StringBuilder();
                 sb.Append(Environment.NewLine + DateTime.Now.ToLongDateString() + Environment.NewLine);
                 sb.Append(@"Submission Request:" + Environment.NewLine);
                 SW.Write(sb.ToString());
                 SW.Close();
-                using (var streamWriter = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "SubmissionLog.log", true)) {
+                using (var streamWriter = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SubmissionLog.log"), true)) {
                     string json = JsonConvert.SerializeObject(Data, new KeyValuePairConverter());
                     // Account keys are masked before they are written to disk. The request sent to
                     // the server still carries them.
                     streamWriter.Write(MaskAccountKeys(json));
                     streamWriter.Close();
                 }
-                SW = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "SubmissionLog.log", true);
+                SW = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SubmissionLog.log"), true);
                 sb = new StringBuilder();
                 sb.Append(Environment.NewLine + @"Submission Response:" + Environment.NewLine);
                 sb.Append(jsonReturn);
