@@ -8,7 +8,9 @@ cd "$(dirname "$0")"
 certs="$PWD/certs"
 mkdir -p "$certs"
 if [ ! -f "$certs/telemetry.crt" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Telemetry stand-in CA" -keyout "$certs/ca.key" -out "$certs/ca.crt"
+    # A CA of its own name each time: cert-sync keeps one CA a name, so a new CA under an old name
+    # would drop both from Mono's trust store.
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Telemetry stand-in CA $(date +%s%N)" -keyout "$certs/ca.key" -out "$certs/ca.crt"
     openssl req -newkey rsa:2048 -nodes -subj "/CN=telemetry.example" -keyout "$certs/telemetry.key" -out "$certs/telemetry.csr"
     openssl x509 -req -in "$certs/telemetry.csr" -CA "$certs/ca.crt" -CAkey "$certs/ca.key" -CAcreateserial -days 825 \
         -extfile <(echo "subjectAltName=DNS:telemetry.example") -out "$certs/telemetry.crt"
