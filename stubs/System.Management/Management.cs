@@ -48,7 +48,7 @@ namespace System.Management {
             JArray instances = classes.GetValue(className, StringComparison.OrdinalIgnoreCase) as JArray;
             if (instances == null)
                 throw new ManagementException("Invalid class " + className);
-            return new ManagementObjectCollection(instances.Select(instance => new ManagementObject((JObject)instance)).ToList());
+            return new ManagementObjectCollection(instances.Select(instance => new ManagementObject((JObject)instance)));
         }
     }
 
