@@ -93,7 +93,8 @@ namespace HDD_Guard_Service.Tests {
         [Fact]
         public void CheckPostsTheMatchedDrivesAndLogsTheMaskedRequestAndTheAnswer() {
             Check(Start());
-            JObject request = Submission()[0], response = Submission()[1];
+            JObject[] submission = Submission();
+            JObject request = submission[0], response = submission[1];
             // Keyed by physical media position: medium 0 matches no registered drive.
             Assert.Equal(new[] { "1", "2" }, request.Properties().Select(p => p.Name).OrderBy(n => n));
             JToken hdd = request["1"], ssd = request["2"];
