@@ -39,7 +39,7 @@ namespace HDD_Guard_Service {
                 // The interval comes from the first entry that has a positive UpdateInt and is in
                 // minutes. With no such entry the default of 5 minutes stays.
                 foreach (KeyValuePair<int, LocalHddData> kv in localDrives) { if (kv.Value != null) { if (kv.Value.UpdateInt > 0) { _checkInterval = kv.Value.UpdateInt; break; } } }
-            } catch (IOException ex) {
+            } catch (Exception ex) when (ex is IOException || ex is System.Runtime.Serialization.SerializationException) {
                 EventLog.WriteEntry(@"HddGuard ran into an error while logging the submited data: " + ex.Message + ex.Message + Environment.NewLine + ex.StackTrace, EventLogEntryType.Error);
             }
         }
@@ -204,7 +204,7 @@ namespace HDD_Guard_Service {
                 int index = 0;
                 foreach (ManagementObject WmiObject in searcher.Get()) {
                     foreach (KeyValuePair<int, HddData> kv in drives) {
-                        if (kv.Value.Serial.Equals(WmiObject["SerialNumber"].ToString().Trim())) {
+                        if (kv.Value.Serial.Equals(Convert.ToString(WmiObject["SerialNumber"]).Trim())) {
                             mappings.Add(index, kv.Value.Serial);
                             break;
                         }
@@ -217,7 +217,7 @@ namespace HDD_Guard_Service {
                     index++;
                 }
             } catch (ManagementException err) {
-                Console.WriteLine("An error occurred while querying for WMI data: " + err.Message + Environment.NewLine + err.StackTrace, EventLogEntryType.Warning);
+                EventLog.WriteEntry("An error occurred while querying for WMI data: " + err.Message + Environment.NewLine + err.StackTrace, EventLogEntryType.Warning);
             }
             return mappings;
         }

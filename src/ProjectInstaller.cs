@@ -13,7 +13,6 @@ namespace HDD_Guard_Service {
         private void HddGuardInstaller_AfterInstall(object sender, InstallEventArgs e) {
             // This runs right after the service is registered and starts it at once, so it begins
             // without waiting for a reboot even though the start type is Automatic.
-            base.OnAfterInstall(savedState);
             using (ServiceController Controller = new ServiceController(HddGuardInstaller.ServiceName)) {
                 Controller.Start();
             }

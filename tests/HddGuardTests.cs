@@ -116,6 +116,15 @@ namespace HDD_Guard_Service.Tests {
         }
 
         [Fact]
+        public void AMediumWithoutASerialIsCountedAndTheRestIsStillPosted() {
+            JObject disks = JObject.Parse(wmi);
+            disks["root\\cimv2"]["Win32_PhysicalMedia"][0]["SerialNumber"] = null;
+            File.WriteAllText(WmiPath, disks.ToString());
+            Check(Start());
+            Assert.Equal(new[] { "1", "2" }, Submission()[0].Properties().Select(p => p.Name).OrderBy(n => n));
+        }
+
+        [Fact]
         public void MissingStatusClassGivesAWarningAndTheRestIsStillPosted() {
             JObject disks = JObject.Parse(wmi);
             ((JObject)disks["root\\wmi"]).Remove("MSStorageDriver_FailurePredictStatus");
