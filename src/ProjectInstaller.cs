@@ -1,5 +1,4 @@
 using System.ServiceProcess;
-using System.Collections;
 using System.ComponentModel;
 using System.Configuration.Install;
 
@@ -9,7 +8,6 @@ namespace HDD_Guard_Service {
         public ProjectInstaller() {
             InitializeComponent();
         }
-        public IDictionary savedState { get; private set; }
         private void HddGuardInstaller_AfterInstall(object sender, InstallEventArgs e) {
             // This runs right after the service is registered and starts it at once, so it begins
             // without waiting for a reboot even though the start type is Automatic.
