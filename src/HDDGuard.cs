@@ -97,13 +97,13 @@ namespace HDD_Guard_Service {
                         }
                     }
 
-                    ManagementObjectSearcher S = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
-                    S.Scope = new ManagementScope("\\root\\wmi");
+                    ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
+                    searcher.Scope = new ManagementScope("\\root\\wmi");
 
                     try {
-                        S.Query = new ObjectQuery("Select * from MSStorageDriver_FailurePredictStatus");
+                        searcher.Query = new ObjectQuery("Select * from MSStorageDriver_FailurePredictStatus");
                         i = 0;
-                        foreach (ManagementObject WmiObject in S.Get()) {
+                        foreach (ManagementObject WmiObject in searcher.Get()) {
                             // i counts every returned WMI object, including ones that are not
                             // mapped, so the position stays in step with the mapping keys.
                             if (mappings.Contains(i))
@@ -114,9 +114,9 @@ namespace HDD_Guard_Service {
                         EventLog.WriteEntry(@"HddGuard ran into an error while querying WMI data: " + Err.Message + Environment.NewLine + Err.StackTrace, EventLogEntryType.Warning);
                     }
                     try {
-                        S.Query = new ObjectQuery("Select * from MSStorageDriver_FailurePredictData");
+                        searcher.Query = new ObjectQuery("Select * from MSStorageDriver_FailurePredictData");
                         i = 0;
-                        foreach (ManagementObject WmiObject in S.Get()) {
+                        foreach (ManagementObject WmiObject in searcher.Get()) {
                             if (mappings.Contains(i)) {
                                 // Get information on all the SMART attributes
                                 byte[] data = (byte[])WmiObject.Properties["VendorSpecific"].Value;
@@ -157,9 +157,9 @@ namespace HDD_Guard_Service {
                     }
                     // Get threshold information
                     try {
-                        S.Query = new ObjectQuery("Select * from MSStorageDriver_FailurePredictThresholds");
+                        searcher.Query = new ObjectQuery("Select * from MSStorageDriver_FailurePredictThresholds");
                         i = 0;
-                        foreach (ManagementObject WmiObject in S.Get()) {
+                        foreach (ManagementObject WmiObject in searcher.Get()) {
                             if (mappings.Contains(i)) {
                                 byte[] data = (byte[])WmiObject.Properties["VendorSpecific"].Value;
                                 for (int j = 0; j < 30; j++) {
