@@ -83,7 +83,6 @@ namespace HDD_Guard_Service {
                     }
                     // Mappings of WMI physical media index -> disk serial number
                     Hashtable mappings = createMappingsList(drives);
-                    List<int> KeysM = new List<int>();
                     foreach (DictionaryEntry mapping in mappings) {
                         // add the disk index to a list of mapped disks
                         int mapKeyInt = -1;
