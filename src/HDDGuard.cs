@@ -240,8 +240,7 @@ namespace HDD_Guard_Service {
                 // get the response from the server
                 var httpResponse = (HttpWebResponse)webRequest.GetResponse();
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream())) {
-                    var result = streamReader.ReadToEnd();
-                    jsonReturn = result.ToString();
+                    jsonReturn = streamReader.ReadToEnd();
                 }
             }
             catch (WebException err) {
